@@ -2,6 +2,7 @@ using System;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
@@ -9,6 +10,57 @@ using Object = UnityEngine.Object;
 
 namespace ForagersGarden
 {
+    // The plug-in the loader starts: binds the settings, hooks their changes and applies the patches.
+    [BepInPlugin(Guid, "Forager's Garden", "1.0.0")]
+    public class Plugin : BaseUnityPlugin
+    {
+        internal const string Guid = "sac.foragersgarden";
+
+        internal static ManualLogSource Log;
+        internal static ConfigEntry<bool> HerbsRegrow;
+        internal static ConfigEntry<bool> CultivatorPlants;
+        internal static ConfigEntry<bool> Beehives;
+        internal static ConfigEntry<bool> DecorTrees;
+
+        private void Awake()
+        {
+            Log = Logger;
+            HerbsRegrow = Config.Bind("General", "HerbsRegrow", false,
+                "Picked herbs come back like the wild plant; off, they do not regrow.");
+            CultivatorPlants = Config.Bind("General", "CultivatorPlants", true,
+                "Wild berry bushes and herbs as saplings on the Cultivator.");
+            Beehives = Config.Bind("General", "Beehives", true,
+                "The ice, royal jelly and crystal beehives on the Hammer and their queens at the workbench.");
+            DecorTrees = Config.Bind("General", "DecorTrees", true,
+                "Decoration trees in three sizes on the Cultivator.");
+
+            HerbsRegrow.SettingChanged += (s, e) => WildCrops.ApplyHerbSetting();
+            CultivatorPlants.SettingChanged += (s, e) => RefreshKnown(WildCrops.TryRegisterCultivator());
+            Beehives.SettingChanged += (s, e) => QueenHives.ApplySetting();
+            DecorTrees.SettingChanged += (s, e) => RefreshKnown(TreeDecor.TryRegisterCultivator());
+
+            new Harmony(Guid).PatchAll(typeof(Plugin).Assembly);
+        }
+
+        // The local player's known pieces are rebuilt only when a table changed.
+        private static void RefreshKnown(bool changed)
+        {
+            if (changed && Player.m_localPlayer != null)
+            {
+                QueenHives.RefreshKnown(Player.m_localPlayer);
+            }
+        }
+    }
+
+    // Every shown text in English, or in German when the game's language is German.
+    internal static class Loc
+    {
+        internal static string T(string en, string de)
+        {
+            return Localization.instance.GetSelectedLanguage() == "German" ? de : en;
+        }
+    }
+
     // Registers the wild crops when the scene starts.
     [HarmonyPatch(typeof(ZNetScene), "Awake")]
     internal static class ZNetSceneWildCropsPatch
