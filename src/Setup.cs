@@ -99,4 +99,26 @@ namespace ForagersGarden
             QueenHives.RefreshKnown(__instance);
         }
     }
+
+    // The network code finds prefabs by hash; the built ones are served where the scene has none.
+    [HarmonyPatch(typeof(ZNetScene), "GetPrefab", typeof(int))]
+    internal static class ZNetScenePrefabHashPatch
+    {
+        private static void Postfix(int hash, ref GameObject __result)
+        {
+            if (__result != null)
+            {
+                return;
+            }
+            __result = WildCrops.PrefabForHash(hash);
+            if (__result == null)
+            {
+                __result = QueenHives.PrefabForHash(hash);
+            }
+            if (__result == null)
+            {
+                __result = TreeDecor.PrefabForHash(hash);
+            }
+        }
+    }
 }

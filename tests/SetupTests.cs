@@ -16,6 +16,21 @@ namespace ForagersGarden.Tests
         }
 
         [Fact]
+        public void BuiltPrefabsAreFoundByHashWhereTheSceneLacksThem()
+        {
+            var go = new GameObject("scene");
+            go.SetActive(false);
+            ZNetScene empty = go.AddComponent<ZNetScene>();
+            foreach (string name in new[] { "sapling_sac_bush_raspberry", "sac_queen_ice", "sac_hive_ice", "sac_decor_oak_full" })
+            {
+                GameObject built = Prefab(name);
+                Assert.NotNull(built);
+                Assert.Same(built, empty.GetPrefab(name));
+            }
+            Assert.Null(empty.GetPrefab("no_such_prefab"));
+        }
+
+        [Fact]
         public void ALaterSceneIsServedTheSameClonesOnce()
         {
             ZNetScene first = ZNetScene.instance;
