@@ -191,7 +191,8 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             Component c = Attach((Component)Activator.CreateInstance(type, true));
-            (c as MonoBehaviour)?.WakeIfActive();
+            if (activeInHierarchy)
+                (c as MonoBehaviour)?.Wake();
             return c;
         }
 
@@ -235,12 +236,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         [NonSerialized] private bool _awoken;
-
-        internal void WakeIfActive()
-        {
-            if (gameObject.activeInHierarchy)
-                Wake();
-        }
 
         // Awake runs once, the first time the object is active in the hierarchy.
         internal void Wake()

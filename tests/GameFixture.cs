@@ -45,6 +45,14 @@ namespace ForagersGarden.Tests
             }
         }
 
+        // A component whose Awake has not run, as on an object the game has not started yet.
+        public static T Inactive<T>() where T : Component
+        {
+            var go = new GameObject(typeof(T).Name);
+            go.SetActive(false);
+            return go.AddComponent<T>();
+        }
+
         public static GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name);
         public static T Item<T>(string name) => ObjectDB.instance.GetItemPrefab(name).GetComponent<T>();
         public static List<GameObject> Pieces(string tool) => Item<ItemDrop>(tool).m_itemData.m_shared.m_buildPieces.m_pieces;

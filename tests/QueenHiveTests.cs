@@ -50,13 +50,7 @@ namespace ForagersGarden.Tests
         [Fact]
         public void ADbCopiedFromOneWithoutTheQueensGetsThemAgain()
         {
-            ObjectDB Db()
-            {
-                var go = new GameObject("db");
-                go.SetActive(false);
-                return go.AddComponent<ObjectDB>();
-            }
-            ObjectDB vanilla = Db(), copy = Db();
+            ObjectDB vanilla = Inactive<ObjectDB>(), copy = Inactive<ObjectDB>();
             vanilla.m_items.AddRange(ObjectDB.instance.m_items.Where(i => !i.name.StartsWith("sac_")));
             copy.CopyOtherDB(vanilla);
             Assert.NotNull(copy.GetItemPrefab("sac_queen_jelly"));

@@ -18,9 +18,7 @@ namespace ForagersGarden.Tests
         [Fact]
         public void BuiltPrefabsAreFoundByHashWhereTheSceneLacksThem()
         {
-            var go = new GameObject("scene");
-            go.SetActive(false);
-            ZNetScene empty = go.AddComponent<ZNetScene>();
+            ZNetScene empty = Inactive<ZNetScene>();
             foreach (string name in new[] { "sapling_sac_bush_raspberry", "sac_queen_ice", "sac_hive_ice", "sac_decor_oak_full" })
             {
                 GameObject built = Prefab(name);
@@ -34,11 +32,9 @@ namespace ForagersGarden.Tests
         public void ALaterSceneIsServedTheSameClonesOnce()
         {
             ZNetScene first = ZNetScene.instance;
-            var go = new GameObject("scene");
-            go.SetActive(false);
-            ZNetScene later = go.AddComponent<ZNetScene>();
+            ZNetScene later = Inactive<ZNetScene>();
             later.m_prefabs.AddRange(first.m_prefabs.Where(p => !p.name.Contains("sac_")));
-            go.SetActive(true);
+            later.gameObject.SetActive(true);
             ZNetScene.instance = first;
             Assert.Equal(first.m_prefabs.OrderBy(p => p.name), later.m_prefabs.OrderBy(p => p.name));
             Assert.Equal(3, ObjectDB.instance.m_recipes.Count);
