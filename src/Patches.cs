@@ -286,6 +286,8 @@ namespace ForagersGarden
             // Zero respawn time means a picked herb never comes back.
             pick.m_respawnTimeMinutes = regrow ? k.WildRespawn : 0f;
             pick.m_hideWhenPicked = regrow ? k.WildHide : null;
+            // A herb that never regrows must not start out picked, or it could never be harvested.
+            pick.m_defaultPicked = regrow && pick.m_defaultPicked;
         }
 
         // Reapplies the herb setting to all crops.
