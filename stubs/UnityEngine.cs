@@ -310,11 +310,6 @@ namespace UnityEngine
         public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
     }
 
-    // Only named by the plug-in's usings.
-    public static class Debug
-    {
-    }
-
     public static class LayerMask
     {
         private static readonly string[] Layers = { "Default", "piece", "ghost" };
