@@ -131,8 +131,8 @@ namespace ForagersGarden
         private static bool _busy;
 
         // Sapling name to the name of the crop's part that is hidden when picked.
-        internal static readonly System.Collections.Generic.Dictionary<string, string> GhostReveal
-            = new System.Collections.Generic.Dictionary<string, string>();
+        internal static readonly Dictionary<string, string> GhostReveal
+            = new Dictionary<string, string>();
         /// <summary>
         /// Kept apart from the scene's tables so the clones can still be found by hash after the
         /// scene is rebuilt.

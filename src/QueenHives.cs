@@ -324,7 +324,7 @@ namespace ForagersGarden
                 ParticleSystem.MainModule main = ps.main;
                 // With a tinted texture the particles start white so the tint is not applied
                 // twice; without one, the start colour carries the tint.
-                main.startColor = hasTexture ? (ParticleSystem.MinMaxGradient)Color.white : tint;
+                main.startColor = hasTexture ? Color.white : tint;
             }
         }
 
