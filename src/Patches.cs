@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace ForagersGarden
 {
-    // The placement ghost of the sacrifice saplings shows the grown plant instead of the sprout.
+    // The placement ghost of the wild-crop saplings shows the grown plant instead of the sprout.
     [HarmonyPatch(typeof(Player), "SetupPlacementGhost")]
     internal static class SaplingGhostGrownPatch
     {

@@ -92,7 +92,7 @@ namespace ForagersGarden
 
         static void Build(ZNetScene scene)
         {
-            var shellTemplate = scene.GetPrefab("sapling_carrot"); // BePlant shell, always present
+            var shellTemplate = scene.GetPrefab("sapling_carrot"); // the sapling shell, always present
             if (shellTemplate == null || ObjectDB.instance == null)
             {
                 Plugin.Log.LogDebug("Forager's Garden decoration trees: sapling shell / items not found yet.");
@@ -145,19 +145,19 @@ namespace ForagersGarden
                 factor = Math.Max(factor, 5);
             }
 
-            var awItem = item != null ? item.GetComponent<ItemDrop>() : null;
-            if (awItem == null)
+            var costDrop = item != null ? item.GetComponent<ItemDrop>() : null;
+            if (costDrop == null)
             {
                 Plugin.Log.LogDebug("Forager's Garden decoration trees: no cost item for " + k.Id + ", skipped.");
                 return;
             }
 
-            string itemName = awItem.m_itemData.m_shared.m_name;
+            string itemName = costDrop.m_itemData.m_shared.m_name;
             for (int s = 0; s < SizeIds.Length; s++)
             {
                 try
                 {
-                    k.Pieces[s] = BuildPiece(shellTemplate, tree, k, s, awItem, itemName, SizeCost[s] * factor);
+                    k.Pieces[s] = BuildPiece(shellTemplate, tree, k, s, costDrop, itemName, SizeCost[s] * factor);
                 }
                 catch (Exception e)
                 {
@@ -420,8 +420,8 @@ namespace ForagersGarden
         {
             if (!_done || ObjectDB.instance == null) return false;
             var hoe = ObjectDB.instance.GetItemPrefab("Cultivator");
-            var awItem = hoe != null ? hoe.GetComponent<ItemDrop>() : null;
-            var table = awItem != null && awItem.m_itemData?.m_shared != null ? awItem.m_itemData.m_shared.m_buildPieces : null;
+            var cultivator = hoe != null ? hoe.GetComponent<ItemDrop>() : null;
+            var table = cultivator != null && cultivator.m_itemData?.m_shared != null ? cultivator.m_itemData.m_shared.m_buildPieces : null;
             if (table == null || table.m_pieces == null) return false;
 
             bool on = Enabled;
